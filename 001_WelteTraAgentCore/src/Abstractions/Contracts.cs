@@ -145,7 +145,7 @@ public interface IIdleTimeProvider
 
 public interface IForegroundAppProvider
 {
-    ForegroundApp GetForegroundApp();
+    ForegroundApp? GetForegroundApp();
 }
 
 public interface IProcessController

@@ -122,6 +122,10 @@ public sealed class AgentOptions
         return Path.Combine(root, "WelteTraAgent");
     }
 
+    /// <summary>The name this device is offered under when pairing: DeviceName when set, else the machine name.</summary>
+    public string ResolveDeviceCandidate() =>
+        string.IsNullOrWhiteSpace(DeviceName) ? Environment.MachineName : DeviceName.Trim();
+
     public string ResolveTrayPath()
     {
         // Resolved against the executable's base directory, not the current working directory,

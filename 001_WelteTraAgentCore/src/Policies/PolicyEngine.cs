@@ -1,5 +1,4 @@
 using WelteTra.Agent.Core.Activity;
-using WelteTra.Agent.Core.Contracts;
 
 namespace WelteTra.Agent.Core.Policies;
 
@@ -22,7 +21,7 @@ public sealed class PolicyEngine
 
         // 1. Remote lock overrides everything.
         if (p.LockNow)
-            return new PolicyDecision(PolicyAction.Lock, DecisionReason.RemoteLock);
+            return new PolicyDecision(PolicyAction.LockDevice, DecisionReason.RemoteLock);
 
         // Study apps and system tooling are always allowed.
         if (ctx.Category is AppCategory.Study or AppCategory.System)
@@ -32,7 +31,7 @@ public sealed class PolicyEngine
         if (p.IsStudyOnlyActive(ctx.LocalNow) && !IsAllowedDuringFocus(ctx))
             return new PolicyDecision(
                 PolicyAction.Block,
-                DecisionReason.StudyOnlyModeActive);
+                DecisionReason.StudyOnlyMode);
 
         // 3. Focus mode — block only when the app is not on the allow list.
         if ((p.FocusModeActive || ctx.FocusDetectedLocally) && !IsAllowedDuringFocus(ctx))
@@ -40,7 +39,7 @@ public sealed class PolicyEngine
 
         // 4. Explicitly blocked programme — close the moment it is in the foreground.
         if (p.BlockedProcesses.Any(b => ForegroundApp.Normalize(b) == ctx.App.NormalizedName))
-            return new PolicyDecision(PolicyAction.Block, DecisionReason.BlockedProcess);
+            return new PolicyDecision(PolicyAction.Block, DecisionReason.BlockedApp);
 
         // 5. Everything below applies to games only; anything else is fine.
         if (ctx.Category != AppCategory.Game)
@@ -48,11 +47,11 @@ public sealed class PolicyEngine
 
         // 6. Study requirement gate.
         if (p.GameRequiresStudy && !p.StudyGoalMetToday)
-            return new PolicyDecision(PolicyAction.Block, DecisionReason.GameRequiresStudy);
+            return new PolicyDecision(PolicyAction.Block, DecisionReason.StudyRequired);
 
         // 7. Time-of-day exclusion windows.
         if (p.BlockedGameSchedules.Any(w => w.Contains(ctx.LocalNow)))
-            return new PolicyDecision(PolicyAction.Block, DecisionReason.GameScheduleBlocked);
+            return new PolicyDecision(PolicyAction.Block, DecisionReason.BlockedSchedule);
 
         // 8. Quota exhausted → hard block (this is the enforcement teeth).
         TimeSpan? remaining = null;
