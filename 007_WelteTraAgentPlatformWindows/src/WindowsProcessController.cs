@@ -1,0 +1,38 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using WelteTra.Agent.Core.Abstractions;
+
+namespace WelteTra.Agent.Platform.Windows;
+
+[SupportedOSPlatform("windows")]
+public sealed class WindowsProcessController : IProcessController
+{
+    public IReadOnlyList<RunningProcess> GetRunningProcesses() =>
+        Process.GetProcesses().Select(p =>
+        {
+            using (p)
+                return new RunningProcess(p.Id, p.ProcessName, p.SessionId, TryGetPath(p));
+        }).ToList();
+
+    public bool TryTerminate(int processId)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(processId);
+            process.Kill();
+            return true;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
+        {
+            return false;
+        }
+    }
+
+    // Protected and 32/64-bit mismatched processes can't be read: their path stays unknown.
+    private static string? TryGetPath(Process p)
+    {
+        try { return p.MainModule?.FileName; }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { return null; }
+    }
+}
