@@ -1,0 +1,56 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using WelteTra.Agent.Core.Abstractions;
+using WelteTra.Agent.Core.Activity;
+using WelteTra.Agent.Core.Configuration;
+
+namespace WelteTra.Agent.Service.Workers;
+
+/// <summary>Samples the foreground app every SampleInterval and saves each session the aggregator closes.</summary>
+public sealed class ActivityCollectorWorker(
+    IForegroundAppProvider apps,
+    IIdleTimeProvider idle,
+    SessionAggregator aggregator,
+    IActivityStore store,
+    TimeProvider time,
+    IOptions<AgentOptions> options,
+    ILogger<ActivityCollectorWorker> logger) : BackgroundService
+{
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        using var timer = new PeriodicTimer(options.Value.SampleInterval, time);
+        try
+        {
+            while (await timer.WaitForNextTickAsync(stoppingToken))
+            {
+                try { await TickAsync(stoppingToken); }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    logger.LogWarning(ex, "Không ghi được hoạt động");
+                }
+            }
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+        }
+    }
+
+    internal async Task TickAsync(CancellationToken ct)
+    {
+        // No known foreground (no tray report) gives no sample; the aggregator's gap rule then
+        // closes the open session.
+        if (apps.GetForegroundApp() is not { } app)
+            return;
+        var sample = new ActivitySample(time.GetUtcNow(), app, idle.GetIdleTime() >= options.Value.IdleThreshold);
+        foreach (var session in aggregator.Add(sample))
+            await store.SaveAsync(session, ct);
+    }
+
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        if (aggregator.Flush() is { } open)
+            await store.SaveAsync(open, cancellationToken);
+    }
+}
