@@ -125,9 +125,9 @@ internal sealed class StatusForm : Form
         // or focus mode is also set.
         var (mode, color) = s is null ? ("Đang kết nối", Ui.Muted)
             : !s.Paired ? ("Chưa ghép", Ui.Muted)
-            : s.Locked ? ("Đang khóa", Ui.Danger)
-            : s.StudyOnlyMode ? ("Chế độ chỉ học", Ui.Focus)
-            : s.FocusMode ? ("Đang làm bài", Ui.Focus)
+            : s.PcLocked ? ("Đang khóa", Ui.Danger)
+            : s.StudyOnlyActive ? ("Chế độ chỉ học", Ui.Focus)
+            : s.FocusModeActive ? ("Đang làm bài", Ui.Focus)
             : ("Đang bảo vệ", Ui.Success);
         _mode.Text = mode;
         _mode.DotColor = color;
@@ -186,12 +186,12 @@ internal sealed class StatusForm : Form
     private static Control? Banner(AgentStatus s)
     {
         (string Glyph, string Text, Color Color)? info =
-            s.Locked ? ("\uE72E", "Bố mẹ đã khóa máy.", Ui.Danger)
-            : s.StudyOnlyMode ? ((s.Rules?.StudyOnlyAlways ?? false)
+            s.PcLocked ? ("\uE72E", "Bố mẹ đã khóa máy.", Ui.Danger)
+            : s.StudyOnlyActive ? ((s.Rules?.StudyOnlyMode ?? false)
                 ? ("\uEA18", "Bố mẹ đã bật chế độ chỉ học: máy chỉ dùng để học trên weltetra và các trang được phép.", Ui.Focus)
                 : ("\uEA18", "Đang trong giờ học: máy chỉ dùng để học trên weltetra và các trang được phép.", Ui.Focus))
-            : s.FocusMode ? ("\uE7C1", "Con đang làm bài: game và ứng dụng khác tạm thời bị tắt.", Ui.Focus)
-            : (s.GameRequiresStudy && !s.StudyGoalMet) ? ("\uE7BE", $"Học xong mới được chơi. {s.StudyGoalProgress}".Trim(), Ui.Warning)
+            : s.FocusModeActive ? ("\uE7C1", "Con đang làm bài: game và ứng dụng khác tạm thời bị tắt.", Ui.Focus)
+            : (s.GameRequiresStudy && !s.StudyGoalMetToday) ? ("\uE7BE", $"Học xong mới được chơi. {s.StudyGoalProgress}".Trim(), Ui.Warning)
             : s.ExtraTimePending ? ("\uE823", "Đã xin thêm giờ chơi, đang chờ bố mẹ duyệt.", Ui.Brand)
             : null;
         if (info is null) return null;
