@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using WelteTra.Agent.Core.Abstractions;
@@ -15,34 +14,17 @@ public sealed class ActivityCollectorWorker(
     IActivityStore store,
     TimeProvider time,
     IOptions<AgentOptions> options,
-    ILogger<ActivityCollectorWorker> logger) : BackgroundService
+    ILogger<ActivityCollectorWorker> logger) : PeriodicWorker(time, logger)
 {
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        using var timer = new PeriodicTimer(options.Value.SampleInterval, time);
-        try
-        {
-            while (await timer.WaitForNextTickAsync(stoppingToken))
-            {
-                try { await TickAsync(stoppingToken); }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    logger.LogWarning(ex, "Không ghi được hoạt động");
-                }
-            }
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override TimeSpan Interval => options.Value.SampleInterval;
 
-    internal async Task TickAsync(CancellationToken ct)
+    internal override async Task TickAsync(CancellationToken ct)
     {
         // No known foreground (no tray report) gives no sample; the aggregator's gap rule then
         // closes the open session.
         if (apps.GetForegroundApp() is not { } app)
             return;
-        var sample = new ActivitySample(time.GetUtcNow(), app, idle.GetIdleTime() >= options.Value.IdleThreshold);
+        var sample = new ActivitySample(Time.GetUtcNow(), app, idle.GetIdleTime() >= options.Value.IdleThreshold);
         foreach (var session in aggregator.Add(sample))
             await store.SaveAsync(session, ct);
     }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using WelteTra.Agent.Core.Abstractions;
@@ -33,7 +32,7 @@ public sealed class EnforcementWorker(
     AgentState state,
     TimeProvider time,
     IOptions<AgentOptions> options,
-    ILogger<EnforcementWorker> logger) : BackgroundService
+    ILogger<EnforcementWorker> logger) : PeriodicWorker(time, logger)
 {
     private const string DefaultLockMessage = "Bố mẹ đã khóa máy.";
 
@@ -44,30 +43,13 @@ public sealed class EnforcementWorker(
     private bool _focusWasActive;
     private (int Version, bool StudyOnly)? _filterApplied;
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        using var timer = new PeriodicTimer(options.Value.EnforcementInterval, time);
-        try
-        {
-            while (await timer.WaitForNextTickAsync(stoppingToken))
-            {
-                try { await TickAsync(stoppingToken); }
-                catch (Exception ex) when (ex is not OperationCanceledException)
-                {
-                    logger.LogWarning(ex, "Lỗi áp dụng chính sách");
-                }
-            }
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override TimeSpan Interval => options.Value.EnforcementInterval;
 
-    internal async Task TickAsync(CancellationToken ct)
+    internal override async Task TickAsync(CancellationToken ct)
     {
         var policy = policies.Current;
-        var now = time.GetUtcNow();
-        var localNow = time.GetLocalNow().DateTime;
+        var now = Time.GetUtcNow();
+        var localNow = Time.GetLocalNow().DateTime;
         var app = apps.GetForegroundApp();
 
         focus.StickyDuration = TimeSpan.FromMinutes(options.Value.FocusStickyMinutes);
@@ -77,7 +59,7 @@ public sealed class EnforcementWorker(
             await events.AddAsync(AgentEvent.Create(AgentEventTypes.FocusModeStarted, now), ct);
         _focusWasActive = focusActive;
 
-        var gameToday = await activity.GetUsageAsync(AppCategory.Game, time.StartOfLocalDay(), now, ct)
+        var gameToday = await activity.GetUsageAsync(AppCategory.Game, Time.StartOfLocalDay(), now, ct)
             + aggregator.GetInProgressDuration(AppCategory.Game);
         var context = new PolicyContext(policy, app ?? NoApp, app is null ? AppCategory.Unknown : classifier.Classify(app),
             gameToday, localNow, focusActive);

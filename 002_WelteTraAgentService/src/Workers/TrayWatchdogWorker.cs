@@ -1,4 +1,4 @@
-using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using WelteTra.Agent.Core.Abstractions;
 using WelteTra.Agent.Core.Events;
 using WelteTra.Agent.Service.Hosting;
@@ -12,24 +12,14 @@ public sealed class TrayWatchdogWorker(
     AgentState state,
     ITrayLauncher launcher,
     IEventStore events,
-    TimeProvider time) : BackgroundService
+    TimeProvider time,
+    ILogger<TrayWatchdogWorker> logger) : PeriodicWorker(time, logger)
 {
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1), time);
-        try
-        {
-            while (await timer.WaitForNextTickAsync(stoppingToken))
-                await TickAsync(stoppingToken);
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override TimeSpan Interval => TimeSpan.FromMinutes(1);
 
-    internal async Task TickAsync(CancellationToken ct)
+    internal override async Task TickAsync(CancellationToken ct)
     {
-        var now = time.GetUtcNow();
+        var now = Time.GetUtcNow();
         if (hub.HasActiveTray || state.GetStopReason(now) is not null)
             return;
         var running = launcher.EnsureRunning();
