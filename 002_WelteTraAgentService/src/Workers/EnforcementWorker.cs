@@ -68,7 +68,10 @@ public sealed class EnforcementWorker(
         // A parent who unlocked this policy version at the PC keeps it unlocked; the other rules
         // still apply.
         if (decision.Action == PolicyAction.LockDevice && state.LocalUnlockPolicyVersion == policy.Version)
-            decision = engine.Evaluate(context with { Policy = policy with { LockNow = false } });
+        {
+            context = context with { Policy = policy with { LockNow = false } };
+            decision = engine.Evaluate(context);
+        }
 
         if (decision.Action == PolicyAction.LockDevice)
         {
