@@ -8,12 +8,19 @@ namespace WelteTra.Agent.Platform.Windows;
 [SupportedOSPlatform("windows")]
 public sealed class WindowsProcessController : IProcessController
 {
-    public IReadOnlyList<RunningProcess> GetRunningProcesses() =>
-        Process.GetProcesses().Select(p =>
+    public IReadOnlyList<RunningProcess> GetRunningProcesses()
+    {
+        var running = new List<RunningProcess>();
+        foreach (var p in Process.GetProcesses())
         {
             using (p)
-                return new RunningProcess(p.Id, p.ProcessName, p.SessionId, TryGetPath(p));
-        }).ToList();
+            {
+                try { running.Add(new RunningProcess(p.Id, p.ProcessName, p.SessionId, TryGetPath(p))); }
+                catch (InvalidOperationException) { /* it exited meanwhile */ }
+            }
+        }
+        return running;
+    }
 
     public bool TryTerminate(int processId)
     {
