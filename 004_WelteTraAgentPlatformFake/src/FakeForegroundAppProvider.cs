@@ -34,6 +34,6 @@ public sealed class FakeForegroundAppProvider : IForegroundAppProvider
         // Elapsed minutes truncate and wrap around the script, so 4.5 minutes gives 4 % 3 = 1, the
         // YouTube entry.
         int minute = (int)(_time.GetUtcNow() - _start).TotalMinutes;
-        return Script[minute % Script.Length];
+        return Script[(minute % Script.Length + Script.Length) % Script.Length];
     }
 }
