@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -160,7 +161,20 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _status.Activate();
     }
 
-    private static void OpenWebsite() => Process.Start(new ProcessStartInfo(Website) { UseShellExecute = true });
+    private static void OpenWebsite()
+    {
+        // Off Windows, Mono's shell-execute fails; xdg-open is started as a plain program instead.
+        try
+        {
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(Website) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", Website) { UseShellExecute = false });
+        }
+        catch (Win32Exception ex)
+        {
+            MessageBox.Show("Không mở được trang web: " + ex.Message, "Vào weltetra học bài");
+        }
+    }
 
     private async void Pair()
     {
