@@ -1,7 +1,7 @@
 namespace WelteTra.Agent.Core.Policies;
 
 /// <summary>
-/// One device's policy, parsed from the POLICY_UPDATED inbox payload.
+/// One device's policy, parsed from the server's policy response.
 /// It is the single thing the enforcer and the lock screen read.
 ///
 /// Every optional knob uses "absent = unlimited" (DailyGameMinutes)
@@ -39,7 +39,7 @@ public sealed record DevicePolicy
     /// <summary>Message broadcast with the lock command, if any.</summary>
     public string? LockMessage { get; init; }
 
-    /// <summary>Parent "007": manual study-only override.</summary>
+    /// <summary>Parent's manual study-only override.</summary>
     public bool StudyOnlyMode { get; init; }
 
     /// <summary>Recurring daily windows during which study-only mode applies.</summary>
@@ -49,31 +49,31 @@ public sealed record DevicePolicy
     public IReadOnlyList<string> AllowedDomains { get; init; } = [];
 
     /// <summary>
-    /// Parent "007" being active NOW iff the manual override is on OR
+    /// Study-only mode being active NOW iff the manual override is on OR
     /// the local clock falls inside any scheduled window.
     /// </summary>
     public bool IsStudyOnlyActive(DateTime localNow) =>
         StudyOnlyMode ||
         StudyOnlySchedules.Any(w => w.Contains(localNow));
 
-    /// <summary>Parent "008": extra game minutes granted today, beyond the base allowance.</summary>
+    /// <summary>Parent's extra game minutes granted today, beyond the base allowance.</summary>
     public int BonusGameMinutesToday { get; init; }
 
-    /// <summary>Parent "009": gaming allowed only if the daily study goal is met.</summary>
+    /// <summary>Parent's rule: gaming allowed only if the daily study goal is met.</summary>
     public bool GameRequiresStudy { get; init; }
 
-    /// <summary>"010": server's evaluation of the daily study goal (informational on the client).</summary>
+    /// <summary>Server's evaluation of the daily study goal (informational on the client).</summary>
     public bool StudyGoalMetToday { get; init; }
 
-    /// <summary>"010": e.g. "45/60 min" — shown locked, never a unit the parent must convert.</summary>
+    /// <summary>Study goal progress, e.g. "45/60 min" — shown locked, never a unit the parent must convert.</summary>
     public string? StudyGoalProgress { get; init; }
 
     /// <summary>
-    /// Study-focus refinement of study-only mode — only while 007 is
+    /// Study-focus refinement of study-only mode — only while study-only mode is
     /// already active: whitelisted exam URLs only at the network layer
     /// and non-exam pages locked while exam content is visible
     /// (see FocusTracker). Defaults off so old servers and old agents
-    /// keep today's 007.
+    /// keep today's study-only mode.
     /// </summary>
     public bool FocusModeActive { get; init; }
 
@@ -81,7 +81,7 @@ public sealed record DevicePolicy
     public IReadOnlyList<string> FocusUrlPatterns { get; init; } = DefaultFocusUrlPatterns;
 
     /// <summary>
-    /// Whitelisted process names for 007-effective mode (only displayed
+    /// Whitelisted process names for study-only and focus mode (only displayed
     /// or already-running ones; never a launch mechanism). null (absent)
     /// falls back to DefaultFocusAllowedProcesses; an explicit empty
     /// list means "nothing on this device is allowed".
@@ -90,9 +90,9 @@ public sealed record DevicePolicy
 
     /// <summary>
     /// SaaS-gated parent PIN: lowercase hex SHA-256 of the PIN, never the
-    /// PIN itself. Absent = the gate is off on this account —
-    /// <see cref="ParentGate"/> then allows unconditionally, so a server
-    /// that doesn't ship it behaves exactly as before this feature.
+    /// PIN itself, checked by <see cref="Security.ParentPin"/>. Absent = the
+    /// gate is off on this account, so a server that doesn't ship it
+    /// behaves exactly as before this feature.
     /// </summary>
     public string? ParentPinHash { get; init; }
 
@@ -127,14 +127,14 @@ public sealed record DevicePolicy
             : null;
 
     /// <summary>
-    /// The URL-pattern whitelist applied in 007-effective mode. Kept in one
+    /// The URL-pattern whitelist applied in focus mode. Kept in one
     /// place until the SaaS exam list exists as a decoded policy field.
     /// </summary>
     public static IReadOnlyList<string> DefaultFocusUrlPatterns { get; } =
         ["weltetra.vn/exam*", "weltetra.vn/contest*"];
 
     /// <summary>
-    /// Process whitelist for 007-effective mode: displayed or
+    /// Process whitelist for study-only and focus mode: displayed or
     /// already-running only, never a launch mechanism.
     /// </summary>
     public static IReadOnlyList<string> DefaultFocusAllowedProcesses { get; } =
@@ -162,7 +162,7 @@ public sealed record DevicePolicy
         ];
 
     /// <summary>No windows, no limits, no flags: the fallback policy when
-    /// no POLICY_UPDATED has arrived yet (offline-first). Fails open
+    /// no policy has arrived yet (offline-first). Fails open
     /// toward the parent.</summary>
     public static DevicePolicy Unrestricted { get; } = new();
 }

@@ -1,7 +1,7 @@
 namespace WelteTra.Agent.Core.Policies;
 
 /// <summary>
-/// 007 focus mode's "exam page seen recently" detection — a sticky flag,
+/// Focus mode's "exam page seen recently" detection — a sticky flag,
 /// refreshed every time the observed page is still a whitelisted exam page,
 /// so the hand-off between two consecutive exam pages doesn't drop focus.
 /// </summary>

@@ -5,8 +5,8 @@ namespace WelteTra.Agent.Core.Policies;
 /// <summary>
 /// Everything one enforcement tick knows — assembled by the caller
 /// (per-tick, from the trackers and the provider) and read by
-/// <see cref="PolicyResolver"/>. Clocks, app info and usage all
-/// arrive through arguments so the resolver stays a pure function.
+/// <see cref="PolicyEngine"/>. Clocks, app info and usage all
+/// arrive through arguments so the engine stays a pure function.
 /// </summary>
 public sealed record PolicyContext(
     DevicePolicy Policy,

@@ -1,6 +1,6 @@
 namespace WelteTra.Agent.Core.Policies;
 
-/// <summary>Return value of <see cref="PolicyResolver.Resolve"/>.</summary>
+/// <summary>Return value of <see cref="PolicyEngine.Evaluate"/>.</summary>
 public sealed record PolicyDecision(
     PolicyAction Action,
     DecisionReason Reason,
