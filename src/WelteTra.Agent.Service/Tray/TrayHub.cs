@@ -192,7 +192,7 @@ public sealed partial class TrayHub : BackgroundService, IIpcMessageHandler
                 }
                 // The stopping event is stored before the flush, so it is part of the batch sent
                 // up.
-                await _events.AddAsync(AgentEvent.Create("agent_stopping", now,
+                await _events.AddAsync(AgentEvent.Create(AgentEventTypes.AgentStopping, now,
                     new Dictionary<string, string> { ["reason"] = stopping }), ct);
                 // Đẩy sự kiện lên trước khi Windows hạ xuống / tắt máy.
                 await _services.GetRequiredService<EventFlusher>().FlushAsync(TimeSpan.FromSeconds(3));
@@ -239,7 +239,7 @@ public sealed partial class TrayHub : BackgroundService, IIpcMessageHandler
         if (!verified)
         {
             _pinGuard.RecordFailure();
-            await _events.AddAsync(AgentEvent.Create("pin_failed", now, details), ct);
+            await _events.AddAsync(AgentEvent.Create(AgentEventTypes.PinFailed, now, details), ct);
             // The sync is requested right away so the parent sees the failed attempt without
             // waiting.
             _syncSignal.Request(); // đẩy pin_failed lên web ngay
@@ -254,14 +254,14 @@ public sealed partial class TrayHub : BackgroundService, IIpcMessageHandler
                 // this policy was unlocked locally.
                 _state.LocalUnlockPolicyVersion = policy.Version;
                 _services.GetRequiredService<ISessionLocker>().Unlock();
-                await _events.AddAsync(AgentEvent.Create("device_unlocked", now,
+                await _events.AddAsync(AgentEvent.Create(AgentEventTypes.DeviceUnlocked, now,
                     new Dictionary<string, string> { ["by"] = "parent_pin" }), ct);
                 break;
             case PinPurpose.UninstallApp:
-                await _events.AddAsync(AgentEvent.Create("uninstall_confirmed", now), ct);
+                await _events.AddAsync(AgentEvent.Create(AgentEventTypes.UninstallConfirmed, now), ct);
                 break;
             case PinPurpose.ExitTray:
-                await _events.AddAsync(AgentEvent.Create("tray_exited", now), ct);
+                await _events.AddAsync(AgentEvent.Create(AgentEventTypes.TrayExited, now), ct);
                 break;
         }
         _syncSignal.Request();
