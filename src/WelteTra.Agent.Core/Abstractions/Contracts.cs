@@ -1,5 +1,3 @@
-#nullable enable
-
 using WelteTra.Agent.Core.Activity;
 using WelteTra.Agent.Core.Events;
 using WelteTra.Agent.Core.Policies;

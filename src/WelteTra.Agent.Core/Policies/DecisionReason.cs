@@ -1,5 +1,3 @@
-using WelteTra.Agent.Core.Activity;
-
 namespace WelteTra.Agent.Core.Policies;
 
 /// <summary>

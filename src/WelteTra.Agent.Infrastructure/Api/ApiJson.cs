@@ -1,8 +1,4 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
-using WelteTra.Agent.Core;
 
 namespace WelteTra.Agent.Infrastructure.Api;
 

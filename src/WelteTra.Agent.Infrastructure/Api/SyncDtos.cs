@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using WelteTra.Agent.Core.Activity;
 
 namespace WelteTra.Agent.Infrastructure.Api;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using WelteTra.Agent.Core.Time;
 
 namespace WelteTra.Agent.Infrastructure.Time;

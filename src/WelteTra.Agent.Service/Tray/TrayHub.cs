@@ -1,10 +1,8 @@
-using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using WelteTra.Agent.Core.Abstractions;
 using WelteTra.Agent.Core.Events;
-using WelteTra.Agent.Core.Policies;
 using WelteTra.Agent.Core.Security;
 using WelteTra.Agent.Ipc;
 using WelteTra.Agent.Service.Hosting;
