@@ -238,8 +238,6 @@ internal sealed class StatusForm : Form
         // height still follows the children; a zero maximum height leaves height unbounded.
         card.MinimumSize = new Size(ContentWidth, 0);
         card.MaximumSize = new Size(ContentWidth, 0);
-        // Each child is positioned explicitly below the earlier ones as it's added
-        // (respecting its margins).
         card.ControlAdded += (_, e) =>
         {
             // Each child is placed below the lowest earlier sibling, so the order of Controls.Add
